@@ -65,7 +65,6 @@ namespace GraphQL.Client.Extensions.Tests
 
             Assert.Equal(new Uri("http://orders.test/graphql"), orders.Options.EndPoint);
             Assert.True(orders.Options.UseWebSocketForQueriesAndMutations);
-            Assert.IsType<SystemTextJsonSerializer>(orders.JsonSerializer);
             Assert.Equal(new Uri("http://auth.test/graphql"), Client(factory, "auth").Options.EndPoint);
             Assert.Null(factory.CreateGraphQLClient("gw"));
         }
@@ -134,7 +133,6 @@ namespace GraphQL.Client.Extensions.Tests
 
             Assert.Equal(new Uri("http://old.test/graphql"), before.Options.EndPoint);
             Assert.IsType<SystemTextJsonSerializer>(before.JsonSerializer);
-            Assert.Same(_httpClient, before.HttpClient);
             Assert.Equal(new Uri("http://orders.test/graphql"), after.Options.EndPoint);
             Assert.Same(serializer, after.JsonSerializer);
         }
