@@ -39,6 +39,7 @@ namespace GraphQL.Client.Extensions.Tests
             Assert.Equal("application/json", auth.Options.MediaType);
             Assert.Same(_httpClient, auth.HttpClient);
             Assert.IsType<SystemTextJsonSerializer>(auth.JsonSerializer);
+            Assert.Equal(new Uri("http://auth.test/graphql"), Client(factory, "Auth").Options.EndPoint);
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using GraphQL.Client.Abstractions.Websocket;
 using GraphQL.Client.Http;
 using Microsoft.Extensions.DependencyInjection;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net.Http;
 
@@ -18,7 +19,7 @@ namespace GraphQL.Client.Extensions
         public const string DefaultConfigName = "gw";
 
         private readonly IServiceProvider _serviceProvider;
-        private Dictionary<string, (GraphQLHttpClientOptions, IGraphQLWebsocketJsonSerializer)> _Configures = new();
+        private ConcurrentDictionary<string, (GraphQLHttpClientOptions, IGraphQLWebsocketJsonSerializer)> _Configures = new(StringComparer.OrdinalIgnoreCase);
 
         public TalletroGraphQLClientFactory(IServiceProvider serviceProvider) => _serviceProvider = serviceProvider;
 
